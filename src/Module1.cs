@@ -420,6 +420,15 @@ internal class Module1
     }
 
     [STAThread]
+    internal unsafe static int Main(string[] args)
+    {
+        fixed (byte* cmdLine = System.Text.Encoding.Default.GetBytes(string.Join(" ", args) + "\0"))
+        {
+            return WinMain(null, null, (sbyte*) cmdLine, 1);
+        }
+    }
+
+    [STAThread]
     internal unsafe static int WinMain(HINSTANCE__* hInstance, HINSTANCE__* hPrevInstance, sbyte* lpCmdLine, int nCmdShow)
     {
         Application.EnableVisualStyles();

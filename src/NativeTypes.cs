@@ -1,0 +1,23 @@
+using System.Runtime.InteropServices;
+
+// Win32 types named in Module1's imports and WinMain; only pointers to them are passed.
+internal struct _OVERLAPPED
+{
+}
+
+internal struct _SECURITY_ATTRIBUTES
+{
+}
+
+internal struct HINSTANCE__
+{
+}
+
+/// <summary>
+/// Ten pointer-sized slots, filled by Module1.ConstructHelper and freed by DestroyHelper.
+/// </summary>
+[StructLayout(LayoutKind.Sequential)]
+internal unsafe struct Helper
+{
+    private fixed long slots[10];
+}
