@@ -523,35 +523,35 @@ internal class Module1
 
     /// <summary>
     /// Fills nine pointer slots with blocks from the native allocator; each block must be released
-    /// through DestroyHelper, which frees exactly these slots. Slot 0x18 gets 0x800 bytes and slot
-    /// 0x1c gets 0x100, so the two assignments are not in offset order. Slot 0x20 is never set here
-    /// and is never freed there.
+    /// through DestroyHelper, which frees exactly these slots. Slot 6 gets 0x800 bytes and slot 7
+    /// gets 0x100, so the two assignments are not in slot order. Slot 8 is never set here and is
+    /// never freed there.
     /// </summary>
     internal unsafe static Helper* ConstructHelper(Helper* helper)
     {
-        *((int*) helper) = (int) @new(4);
-        *((int*) (((byte*) helper) + 4)) = (int) @new(4);
-        *((int*) (((byte*) helper) + 8)) = (int) @new(0x12);
-        *((int*) (((byte*) helper) + 12)) = (int) @new(6);
-        *((int*) (((byte*) helper) + 0x10)) = (int) @new(4);
-        *((int*) (((byte*) helper) + 20)) = (int) @new(0x400);
-        *((int*) (((byte*) helper) + 0x1c)) = (int) @new(0x100);
-        *((int*) (((byte*) helper) + 0x18)) = (int) @new(0x800);
-        *((int*) (((byte*) helper) + 0x24)) = (int) @new(4);
+        ((void**) helper)[0] = @new(4);
+        ((void**) helper)[1] = @new(4);
+        ((void**) helper)[2] = @new(0x12);
+        ((void**) helper)[3] = @new(6);
+        ((void**) helper)[4] = @new(4);
+        ((void**) helper)[5] = @new(0x400);
+        ((void**) helper)[7] = @new(0x100);
+        ((void**) helper)[6] = @new(0x800);
+        ((void**) helper)[9] = @new(4);
         return helper;
     }
 
     internal unsafe static void DestroyHelper(Helper* helper)
     {
-        delete((void*) *((int*) helper));
-        delete((void*) *((int*) (((byte*) helper) + 4)));
-        delete((void*) *((int*) (((byte*) helper) + 8)));
-        delete((void*) *((int*) (((byte*) helper) + 12)));
-        delete((void*) *((int*) (((byte*) helper) + 0x10)));
-        delete((void*) *((int*) (((byte*) helper) + 20)));
-        delete((void*) *((int*) (((byte*) helper) + 0x1c)));
-        delete((void*) *((int*) (((byte*) helper) + 0x18)));
-        delete((void*) *((int*) (((byte*) helper) + 0x24)));
+        delete(((void**) helper)[0]);
+        delete(((void**) helper)[1]);
+        delete(((void**) helper)[2]);
+        delete(((void**) helper)[3]);
+        delete(((void**) helper)[4]);
+        delete(((void**) helper)[5]);
+        delete(((void**) helper)[7]);
+        delete(((void**) helper)[6]);
+        delete(((void**) helper)[9]);
     }
 
     /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -104,5 +105,24 @@ public class ProgramTests
         }
         Assert.False(LoadShowing(path, cal, "Fixture Cal Data Error"));
         File.Delete(path);
+    }
+
+    [Fact]
+    public unsafe void ConstructHelperFillsItsSlotsAndDeleteHelperFreesThem()
+    {
+        Helper* helper = (Helper*) Module1.@new((uint) sizeof(Helper));
+        void** slots = (void**) helper;
+        slots[8] = (void*) 0x1234;
+        Assert.True(Module1.ConstructHelper(helper) == helper);
+        HashSet<IntPtr> blocks = new HashSet<IntPtr>();
+        foreach (int slot in new[] { 0, 1, 2, 3, 4, 5, 6, 7, 9 })
+        {
+            Assert.True(blocks.Add((IntPtr) slots[slot]));
+        }
+        Assert.True(slots[8] == (void*) 0x1234);
+        Assert.True(Module1.DeleteHelper(helper, 0) == helper);
+        Module1.delete(helper);
+        Helper* second = Module1.ConstructHelper((Helper*) Module1.@new((uint) sizeof(Helper)));
+        Assert.True(Module1.DeleteHelper(second, 1) == second);
     }
 }
