@@ -281,11 +281,9 @@ internal class Module1
                     int num5 = numbers[num];
                     if (num9 > num5)
                     {
-                        // The value is carried through a ushort, so only values in 0..65535
-                        // survive the swap unchanged.
-                        ushort num8 = (ushort) num9;
+                        int num8 = num9;
                         numbers[num3] = num5;
-                        numbers[num] = (int) num8;
+                        numbers[num] = num8;
                     }
                     num++;
                 }
