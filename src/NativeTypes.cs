@@ -1,5 +1,3 @@
-using System.Runtime.InteropServices;
-
 // Win32 types named in Module1's imports and WinMain; only pointers to them are passed.
 internal struct _OVERLAPPED
 {
@@ -16,7 +14,6 @@ internal struct HINSTANCE__
 /// <summary>
 /// Ten pointer-sized slots, filled by Module1.ConstructHelper and freed by DestroyHelper.
 /// </summary>
-[StructLayout(LayoutKind.Sequential)]
 internal unsafe struct Helper
 {
     private fixed long slots[10];
