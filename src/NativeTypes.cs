@@ -12,7 +12,8 @@ internal struct HINSTANCE__
 }
 
 /// <summary>
-/// Ten pointer-sized slots, filled by Module1.ConstructHelper and freed by DestroyHelper.
+/// Room for ten pointer slots (eight bytes each, enough on 32- and 64-bit), filled by
+/// Module1.ConstructHelper and freed by DestroyHelper.
 /// </summary>
 internal unsafe struct Helper
 {
