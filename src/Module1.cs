@@ -392,9 +392,9 @@ internal class Module1
         return 0;
     }
 
-    internal static float atan2f(float _X, float _Y)
+    internal static float atan2f(float _Y, float _X)
     {
-        return (float) Math.Atan2((double) _X, (double) _Y);
+        return (float) Math.Atan2(_Y, _X);
     }
 
     internal static float sqrtf(float _X)
