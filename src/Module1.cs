@@ -39,11 +39,10 @@ internal class Module1
     /// </summary>
     internal unsafe static void ToDisplayPolar(double magnitude, double phase, int polarRad, int xoffset, int yoffset, int* X, int* Y)
     {
-        double num13 = (phase / 180.0) * 3.1415926;
-        double num = polarRad;
-        *X = ((int) ((Math.Cos(num13) * magnitude) * num)) + polarRad;
+        double radians = (phase / 180.0) * 3.1415926;
+        *X = ((int) ((Math.Cos(radians) * magnitude) * polarRad)) + polarRad;
         *X += xoffset;
-        *Y = polarRad - ((int) ((Math.Sin(num13) * magnitude) * num));
+        *Y = polarRad - ((int) ((Math.Sin(radians) * magnitude) * polarRad));
         *Y += yoffset;
     }
 
@@ -55,18 +54,18 @@ internal class Module1
     internal static int ToDisplayRectMag(double magnitude, int height, int dbScaleFactor, int refLevel)
     {
         int num;
-        double num4;
+        double dBBelowRef;
         // Log10 of zero or near zero is unbounded, so tiny magnitudes are pinned to 140 dB below
         // the reference, which the clamp then holds at the bottom edge.
         if (magnitude < 1E-07)
         {
-            num4 = 140.0;
+            dBBelowRef = 140.0;
         }
         else
         {
-            num4 = refLevel - (Math.Log10(magnitude) * 20.0);
+            dBBelowRef = refLevel - (Math.Log10(magnitude) * 20.0);
         }
-        num = (int) ((num4 / ((double) (10.0 * dbScaleFactor))) * ((double) height));
+        num = (int) ((dBBelowRef / (10.0 * dbScaleFactor)) * height);
         if (num > height)
         {
             num = height;
@@ -88,13 +87,12 @@ internal class Module1
 
     internal static int ToDisplayRectGD(double groupdelay, int height, int scaleFactor)
     {
-        double num = (double) height;
         // Converts seconds to nanoseconds, then scales so that scaleFactor ns fills the full
         // height. Only the top is clamped; negative delays pass through.
-        groupdelay = ((groupdelay * 1E+09) / ((double) scaleFactor)) * num;
-        if (groupdelay > num)
+        groupdelay = ((groupdelay * 1E+09) / scaleFactor) * height;
+        if (groupdelay > height)
         {
-            groupdelay = num;
+            groupdelay = height;
         }
         return (int) groupdelay;
     }
@@ -248,8 +246,8 @@ internal class Module1
         {
             mag = 1.0;
         }
-        double num7 = ((mag + 1.0) / (1.0 - mag)) - 1.0;
-        num = height - ((int) ((num7 / ((double) scaledB)) * height));
+        double swrMinusOne = ((mag + 1.0) / (1.0 - mag)) - 1.0;
+        num = height - ((int) ((swrMinusOne / scaledB) * height));
         if (num > height)
         {
             num = height;
