@@ -230,8 +230,7 @@ internal class Module1
 
     internal static float dBFromLinear(int DAClevel)
     {
-        float num = ((float) Math.Log10((double) (((float) DAClevel) / 2895f))) * 20f;
-        return num;
+        return ((float) Math.Log10(DAClevel / 2895f)) * 20f;
     }
 
     /// <summary>
@@ -279,9 +278,8 @@ internal class Module1
                     int num5 = numbers[num];
                     if (num9 > num5)
                     {
-                        int num8 = num9;
                         numbers[num3] = num5;
-                        numbers[num] = num8;
+                        numbers[num] = num9;
                     }
                     num++;
                 }
@@ -345,12 +343,12 @@ internal class Module1
     /// </summary>
     internal unsafe static void AddPolar(double* mag, double* phase, double magadd, double phaseadd)
     {
-        double num = (*phase * 3.14159265358) / 180.0;
-        double num2 = (phaseadd * 3.14159265358) / 180.0;
-        double num3 = (Math.Cos(num) * *mag) + (Math.Cos(num2) * magadd);
-        double num4 = (Math.Sin(num) * *mag) + (Math.Sin(num2) * magadd);
-        *mag = Math.Sqrt((num4 * num4) + (num3 * num3));
-        *phase = (Math.Atan2(num4, num3) * 180.0) / 3.14159265358;
+        double radians = (*phase * 3.14159265358) / 180.0;
+        double radiansAdd = (phaseadd * 3.14159265358) / 180.0;
+        double real = (Math.Cos(radians) * *mag) + (Math.Cos(radiansAdd) * magadd);
+        double imag = (Math.Sin(radians) * *mag) + (Math.Sin(radiansAdd) * magadd);
+        *mag = Math.Sqrt((imag * imag) + (real * real));
+        *phase = (Math.Atan2(imag, real) * 180.0) / 3.14159265358;
     }
 
     /// <summary>
