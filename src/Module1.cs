@@ -479,7 +479,7 @@ internal class Module1
         }
         for (span = 1; span < length; span = span * 2)
         {
-            double angle = (sign * 3.141592653589793) / span;
+            double angle = (sign * Math.PI) / span;
             double stepSin = Math.Sin(angle);
             double stepCos = Math.Cos(angle);
             double wReal = 1.0;
@@ -558,8 +558,8 @@ internal class Module1
         DestroyHelper(helper);
         if ((flags & 1) != 0)
         {
-            delete((void*) helper);
+            delete(helper);
         }
-        return (void*) helper;
+        return helper;
     }
 }
